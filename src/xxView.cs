@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Text;
 using System.Windows.Forms;
 using Mogre;
 
@@ -9,6 +10,343 @@ namespace SB3Utility
 {
 	public partial class xxView : UserControl
 	{
+		private Form1 mainForm;
+		public ppSubfile loadedSubfileXX;
+		private TextureInfo loadedTextureInfo = null;
+		private MaterialInfo loadedMaterialInfo = null;
+		private ComboBox[] matTexNameCombo;
+		private TreeNode textureTreeNode;
+		private Dictionary<TextureInfo, List<FrameInfo>> crossRefTextureMeshes;
+		private Dictionary<TextureInfo, List<MaterialInfo>> crossRefTextureMaterials;
+		private Dictionary<TextureInfo, Count> crossRefMeshTexturesCount;
+		private Dictionary<TextureInfo, Count> crossRefMaterialTexturesCount;
+
+		public xxView(Form1 mainForm, ppSubfile subfile)
+		{
+			InitializeComponent();
+			this.mainForm = mainForm;
+			loadedSubfileXX = subfile;
+			xxParser xx = (xxParser)subfile.Tag;
+
+			int slotCount = 0;
+			foreach (MaterialInfo mat in xx.materialSection.children)
+			{
+				addListItem(listViewMaterial, mat);
+				slotCount = Math.Max(slotCount, mat.Count);
+			}
+			foreach (TextureInfo tex in xx.textureSection.children)
+			{
+				addListItem(listViewTexture, tex);
+			}
+			matTexNameCombo = new ComboBox[slotCount];
+			for (int i = 0; i < slotCount; i++)
+			{
+				matTexNameCombo[i] = new ComboBox();
+				matTexNameCombo[i].DropDownStyle = ComboBoxStyle.DropDownList;
+				panelMatTex.Controls.Add(matTexNameCombo[i]);
+				foreach (TextureInfo tex in xx.textureSection.children)
+				{
+					matTexNameCombo[i].Items.Add(tex);
+					tex.viewItems.Add(matTexNameCombo[i]);
+				}
+			}
+			foreach (MeshListSome mesh in xx.meshes)
+			{
+				listViewMesh.Items.Add(mesh.parent.name).Checked = true;
+			}
+			// Hooked after the items are checked, so that loadRendererMeshes adds each mesh once.
+			listViewMesh.ItemChecked += new ItemCheckedEventHandler(listViewMesh_ItemChecked);
+
+			treeViewObjectTree.Nodes.Add(newTreeNode(xx.frame, true));
+			TreeNode materialNode = treeViewObjectTree.Nodes.Add("Materials");
+			foreach (MaterialInfo mat in xx.materialSection.children)
+			{
+				materialNode.Nodes.Add(newTreeNode(mat, false));
+			}
+			textureTreeNode = treeViewObjectTree.Nodes.Add("Textures");
+			recreateTextureTree(subfile);
+			recreateCrossRefs(true);
+			adjustTextureListViews();
+
+			mainForm.xxViewDic.Add(subfile, this);
+			loadRendererMeshes();
+			if (mainForm.loadedImageItem != null)
+			{
+				setImageView(getTextureFromLoadedImageItem());
+			}
+		}
+
+		private static void addListItem(ListView listView, ObjInfo obj)
+		{
+			ListViewItem item = listView.Items.Add(obj.name);
+			item.Tag = obj;
+			obj.viewItems.Add(item);
+		}
+
+		private static TreeNode newTreeNode(ObjInfo obj, bool children)
+		{
+			TreeNode node = new TreeNode(obj.name);
+			node.Tag = obj;
+			obj.viewItems.Add(node);
+			if (children)
+			{
+				foreach (ObjInfo child in obj.children)
+				{
+					node.Nodes.Add(newTreeNode(child, true));
+				}
+			}
+			return node;
+		}
+
+		private void recreateTextureTree(ppSubfile subfile)
+		{
+			foreach (TreeNode node in textureTreeNode.Nodes)
+			{
+				((ObjInfo)node.Tag).viewItems.Remove(node);
+			}
+			textureTreeNode.Nodes.Clear();
+			foreach (TextureInfo tex in ((xxParser)subfile.Tag).textureSection.children)
+			{
+				textureTreeNode.Nodes.Add(newTreeNode(tex, false));
+			}
+		}
+
+		private void recreateCrossRefs(bool newTables)
+		{
+			if (newTables || crossRefTextureMeshes == null)
+			{
+				crossRefTextureMeshes = new Dictionary<TextureInfo, List<FrameInfo>>(textureNameComparer);
+				crossRefTextureMaterials = new Dictionary<TextureInfo, List<MaterialInfo>>(textureNameComparer);
+				crossRefMeshTexturesCount = new Dictionary<TextureInfo, Count>(textureNameComparer);
+				crossRefMaterialTexturesCount = new Dictionary<TextureInfo, Count>(textureNameComparer);
+			}
+			else
+			{
+				crossRefTextureMeshes.Clear();
+				crossRefTextureMaterials.Clear();
+				crossRefMeshTexturesCount.Clear();
+				crossRefMaterialTexturesCount.Clear();
+			}
+			xxParser xx = (xxParser)loadedSubfileXX.Tag;
+			Dictionary<string, TextureInfo> texByName = new Dictionary<string, TextureInfo>();
+			foreach (TextureInfo tex in xx.textureSection.children)
+			{
+				texByName[tex.name] = tex;
+				crossRefTextureMeshes.Add(tex, new List<FrameInfo>());
+				crossRefTextureMaterials.Add(tex, new List<MaterialInfo>());
+				crossRefMeshTexturesCount.Add(tex, new Count(0));
+				crossRefMaterialTexturesCount.Add(tex, new Count(0));
+			}
+			foreach (MaterialInfo mat in xx.materialSection.children)
+			{
+				for (int j = 0; j < mat.Count; j++)
+				{
+					TextureInfo tex;
+					if (texByName.TryGetValue(mat[j].name, out tex) && !crossRefTextureMaterials[tex].Contains(mat))
+					{
+						crossRefTextureMaterials[tex].Add(mat);
+						crossRefMaterialTexturesCount[tex].value++;
+					}
+				}
+			}
+			foreach (MeshListSome mesh in xx.meshes)
+			{
+				FrameInfo frame = (FrameInfo)mesh.parent;
+				for (int i = 0; i < mesh.Count; i++)
+				{
+					int matIdx = mesh[i].materialIndex;
+					if (matIdx < 0 || matIdx >= xx.materialSection.Count)
+					{
+						continue;
+					}
+					MaterialInfo mat = (MaterialInfo)xx.materialSection.children[matIdx];
+					for (int j = 0; j < mat.Count; j++)
+					{
+						TextureInfo tex;
+						if (texByName.TryGetValue(mat[j].name, out tex) && !crossRefTextureMeshes[tex].Contains(frame))
+						{
+							crossRefTextureMeshes[tex].Add(frame);
+							crossRefMeshTexturesCount[tex].value++;
+						}
+					}
+				}
+			}
+		}
+
+		// The tables look textures up by name, so a renamed texture must be taken out and put back.
+		private static readonly TextureNameComparer textureNameComparer = new TextureNameComparer();
+
+		private class TextureNameComparer : IEqualityComparer<TextureInfo>
+		{
+			public bool Equals(TextureInfo x, TextureInfo y)
+			{
+				return x.name == y.name;
+			}
+
+			public int GetHashCode(TextureInfo tex)
+			{
+				return tex.name.GetHashCode();
+			}
+		}
+
+		private void crossRefsChangeKeyName(TextureInfo tex, string newName, Dictionary<TextureInfo, List<FrameInfo>> texMeshes,
+			Dictionary<TextureInfo, List<MaterialInfo>> texMaterials, Dictionary<TextureInfo, Count> meshCount, Dictionary<TextureInfo, Count> materialCount)
+		{
+			List<FrameInfo> meshes = texMeshes[tex];
+			List<MaterialInfo> materials = texMaterials[tex];
+			Count meshes2 = meshCount[tex];
+			Count materials2 = materialCount[tex];
+			texMeshes.Remove(tex);
+			texMaterials.Remove(tex);
+			meshCount.Remove(tex);
+			materialCount.Remove(tex);
+			tex.name = newName;
+			texMeshes.Add(tex, meshes);
+			texMaterials.Add(tex, materials);
+			meshCount.Add(tex, meshes2);
+			materialCount.Add(tex, materials2);
+		}
+
+		private void adjustTextureListViews()
+		{
+			foreach (ListViewItem item in listViewTexture.Items)
+			{
+				TextureInfo tex = (TextureInfo)item.Tag;
+				bool used = crossRefMeshTexturesCount[tex].value > 0 || crossRefMaterialTexturesCount[tex].value > 0;
+				item.ForeColor = used ? SystemColors.WindowText : Color.Gray;
+			}
+		}
+
+		private void setTextureView(TextureInfo tex)
+		{
+			loadedTextureInfo = tex;
+			showTexture(textBoxTexName, pictureBoxTexture, tex);
+		}
+
+		public void setImageView(TextureInfo tex)
+		{
+			showTexture(textBoxImageName, pictureBoxImage, tex);
+		}
+
+		private static void showTexture(TextBox textBox, PictureBox pictureBox, TextureInfo tex)
+		{
+			textBox.Text = tex == null ? string.Empty : tex.name;
+			// Set after the text, whose TextChanged marks the box as edited.
+			textBox.Font = new Font(textBox.Font, FontStyle.Regular);
+			pictureBox.Image = tex == null ? null : tex.Bitmap;
+		}
+
+		private void setMaterialView(MaterialInfo mat)
+		{
+			loadedMaterialInfo = mat;
+			textBoxMatName.Text = mat == null ? string.Empty : mat.name;
+			for (int i = 0; i < matTexNameCombo.Length; i++)
+			{
+				ComboBox combo = matTexNameCombo[i];
+				combo.Enabled = mat != null && i < mat.Count;
+				combo.SelectedIndex = -1;
+				if (combo.Enabled)
+				{
+					foreach (TextureInfo tex in combo.Items)
+					{
+						if (tex.name == mat[i].name)
+						{
+							combo.SelectedItem = tex;
+						}
+					}
+				}
+			}
+		}
+
+		private void changeMatTexUnknown(MaterialInfo mat, int j, string name)
+		{
+			byte[] ext = Encoding.ASCII.GetBytes(name.Substring(name.LastIndexOf('.') + 1).ToLowerInvariant());
+			byte[] unknown = new byte[4];
+			Array.Copy(ext, unknown, Math.Min(ext.Length, unknown.Length));
+			mat[j].unknown = unknown;
+		}
+
+		private void rendererRefresh()
+		{
+			mainForm.rendererView.unloadXX(loadedSubfileXX);
+			loadRendererMeshes();
+		}
+
+		public void loadRendererMeshes()
+		{
+			mainForm.rendererView.loadXX(loadedSubfileXX);
+			foreach (ListViewItem item in listViewMesh.CheckedItems)
+			{
+				mainForm.rendererView.AddMesh(loadedSubfileXX, item.Text);
+			}
+		}
+
+		private void customDispose()
+		{
+			mainForm.rendererView.unloadXX(loadedSubfileXX);
+			mainForm.xxViewDic.Remove(loadedSubfileXX);
+		}
+
+		private void listViewMesh_ItemChecked(object sender, ItemCheckedEventArgs e)
+		{
+			if (e.Item.Checked)
+			{
+				mainForm.rendererView.AddMesh(loadedSubfileXX, e.Item.Text);
+			}
+			else
+			{
+				mainForm.rendererView.RemoveMesh(loadedSubfileXX, e.Item.Text);
+			}
+		}
+
+		private void listViewTexture_SelectedIndexChanged(object sender, EventArgs e)
+		{
+			try
+			{
+				setTextureView(listViewTexture.SelectedItems.Count > 0 ? (TextureInfo)listViewTexture.SelectedItems[0].Tag : null);
+			}
+			catch (Exception ex)
+			{
+				Safety.ReportError(ex);
+			}
+		}
+
+		private void listViewMaterial_SelectedIndexChanged(object sender, EventArgs e)
+		{
+			setMaterialView(listViewMaterial.SelectedItems.Count > 0 ? (MaterialInfo)listViewMaterial.SelectedItems[0].Tag : null);
+		}
+
+		private void textBox_TextChanged(object sender, EventArgs e)
+		{
+			TextBox textBox = (TextBox)sender;
+			textBox.Font = new Font(textBox.Font, FontStyle.Bold);
+		}
+
+		private void buttonTextureRemove_Click(object sender, EventArgs e)
+		{
+			opTextureRemove();
+		}
+
+		private void buttonTextureApply_Click(object sender, EventArgs e)
+		{
+			opTextureApply();
+		}
+
+		private void buttonImageApply_Click(object sender, EventArgs e)
+		{
+			opImageApply();
+		}
+
+		private void buttonImageAdd_Click(object sender, EventArgs e)
+		{
+			opImageAdd();
+		}
+
+		private void buttonImageReplace_Click(object sender, EventArgs e)
+		{
+			opImageReplace();
+		}
+
 		private void opTextureRemove()
 		{
 			try
