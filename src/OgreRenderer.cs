@@ -31,9 +31,6 @@ namespace SB3Utility
 			// Ogre's default near plane (100) would cut away most models, which are a few units big.
 			camera.NearClipDistance = 0.1f;
 			defaultLight = sceneManager.CreateLight("DefaultLight");
-			// The camera always looks down -z (see CenterView), so the light shines the same way.
-			defaultLight.Type = Light.LightTypes.LT_DIRECTIONAL;
-			defaultLight.Direction = new Vector3(0, 0, -1);
 			normalLineMat = createLineMaterial("NormalLine", new ColourValue(1, 1, 0));
 			boneLineMat = createLineMaterial("BoneLine", new ColourValue(1, 0, 0));
 		}

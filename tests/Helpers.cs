@@ -1,8 +1,11 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Collections;
 using System.Windows.Forms;
+using Mogre;
 using SB3Utility;
+using SB3Utility.Ogre;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -56,6 +59,37 @@ namespace Tests
 		protected string Log
 		{
 			get { return Get<TextBox>(form, "textBoxLog").Text; }
+		}
+
+		protected OgreRenderer Renderer
+		{
+			get { return Get<OgreRenderer>(form.rendererView, "renderer"); }
+		}
+
+		protected MeshConverter ConverterXX
+		{
+			get { return (MeshConverter)Get<IDictionary>(form.rendererView, "converterXXDic")[Subfile("model.xx")]; }
+		}
+
+		protected MeshRef Mesh(string name)
+		{
+			return ConverterXX.meshes[name];
+		}
+
+		protected T Converter<T>(string dictionary)
+		{
+			return Get<T>(Get<IDictionary>(form.rendererView, dictionary)[Subfile("anim.xa")], "converter");
+		}
+
+		protected CheckBox Box(string name)
+		{
+			return Get<CheckBox>(form.rendererView, name);
+		}
+
+		// A user's click: it changes the CheckState, which the settings are bound to.
+		protected static void Click(CheckBox box)
+		{
+			Call(box, "OnClick", EventArgs.Empty);
 		}
 
 		protected static T Get<T>(object obj, string field)

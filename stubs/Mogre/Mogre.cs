@@ -208,10 +208,6 @@ namespace Mogre
 
 	public class Light : MovableObject
 	{
-		public enum LightTypes { LT_POINT, LT_DIRECTIONAL }
-
-		public LightTypes Type { get; set; }
-		public Vector3 Direction { get; set; } = new Vector3(0, 0, 1);
 		public ColourValue DiffuseColour { get; set; } = new ColourValue(1, 1, 1);
 		public ColourValue SpecularColour { get; set; } = new ColourValue(0, 0, 0);
 		public void SetDiffuseColour(float red, float green, float blue) => DiffuseColour = new ColourValue(red, green, blue);
@@ -401,7 +397,6 @@ namespace Mogre
 		private List<TextureUnitState> units = new List<TextureUnitState>();
 		public ColourValue Diffuse { get; set; } = new ColourValue(1, 1, 1);
 		public ColourValue SelfIllumination { get; set; } = new ColourValue(0, 0, 0);
-		public TextureUnitState GetTextureUnitState(ushort index) => units[index];
 
 		public TextureUnitState CreateTextureUnitState(string textureName)
 		{
@@ -480,7 +475,6 @@ namespace Mogre
 		private List<VertexBoneAssignment> assignments = new List<VertexBoneAssignment>();
 		public string MaterialName { get; set; }
 		public void AddBoneAssignment(VertexBoneAssignment vertBoneAssign) => assignments.Add(vertBoneAssign);
-		public IEnumerable<VertexBoneAssignment> GetBoneAssignmentIterator() => assignments;
 	}
 
 	public class ManualObjectSection : SubMesh
@@ -566,14 +560,13 @@ namespace Mogre
 		public string Name { get; internal set; }
 		public float Length { get; set; }
 		public ushort NumNodeTracks => (ushort)nodeTracks.Count;
-		public NodeAnimationTrack GetNodeTrack(ushort handle) => OgreException.Find(nodeTracks, handle);
 		public VertexAnimationTrack GetVertexTrack(ushort handle) => OgreException.Find(vertexTracks, handle);
 
 		public NodeAnimationTrack CreateNodeTrack(ushort handle, Node node) =>
-			OgreException.Add(nodeTracks, handle, new NodeAnimationTrack { Handle = handle, AssociatedNode = node });
+			OgreException.Add(nodeTracks, handle, new NodeAnimationTrack { Handle = handle });
 
 		public VertexAnimationTrack CreateVertexTrack(ushort handle, VertexAnimationType animType) =>
-			OgreException.Add(vertexTracks, handle, new VertexAnimationTrack { Handle = handle, AnimationType = animType });
+			OgreException.Add(vertexTracks, handle, new VertexAnimationTrack { Handle = handle });
 	}
 
 	// Ogre keeps keyframes in time order; the callers make them in that order.
@@ -581,7 +574,6 @@ namespace Mogre
 	{
 		internal List<K> keyFrames = new List<K>();
 		public ushort Handle { get; internal set; }
-		public ushort NumKeyFrames => (ushort)keyFrames.Count;
 
 		internal K Add(float timePos)
 		{
@@ -592,14 +584,11 @@ namespace Mogre
 
 	public class NodeAnimationTrack : AnimationTrack<TransformKeyFrame>
 	{
-		public Node AssociatedNode { get; internal set; }
 		public TransformKeyFrame CreateNodeKeyFrame(float timePos) => Add(timePos);
-		public TransformKeyFrame GetNodeKeyFrame(ushort index) => keyFrames[index];
 	}
 
 	public class VertexAnimationTrack : AnimationTrack<VertexPoseKeyFrame>
 	{
-		public VertexAnimationType AnimationType { get; internal set; }
 		public VertexPoseKeyFrame CreateVertexPoseKeyFrame(float timePos) => Add(timePos);
 		public VertexPoseKeyFrame GetVertexPoseKeyFrame(ushort index) => keyFrames[index];
 	}
