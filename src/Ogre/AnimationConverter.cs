@@ -34,10 +34,12 @@ namespace SB3Utility.Ogre
 					NodeAnimationTrack track = anim.CreateNodeTrack(bone.Handle, bone);
 					foreach (AnimationKeyframe keyframe in node.children)
 					{
+						// Ogre applies keyframes on top of the bone's binding pose, while the xa holds the
+						// frame's whole transform.
 						TransformKeyFrame key = track.CreateNodeKeyFrame(keyframe.index);
-						key.Rotation = new Quaternion(keyframe.rotation[0], keyframe.rotation[1], keyframe.rotation[2], keyframe.rotation[3]);
-						key.Translate = new Vector3(keyframe.translation);
-						key.Scale = new Vector3(keyframe.scale);
+						key.Rotation = bone.InitialOrientation.Inverse() * new Quaternion(keyframe.rotation[0], keyframe.rotation[1], keyframe.rotation[2], keyframe.rotation[3]);
+						key.Translate = new Vector3(keyframe.translation) - bone.InitialPosition;
+						key.Scale = new Vector3(keyframe.scale) / bone.InitialScale;
 					}
 				}
 			meshRef.entity.RefreshAvailableAnimationState();

@@ -49,6 +49,7 @@ namespace Mogre
 		public static Vector3 operator -(Vector3 a) => a * -1;
 		public static Vector3 operator *(Vector3 a, float f) => a * new Vector3(f, f, f);
 		public static Vector3 operator *(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
+		public static Vector3 operator /(Vector3 a, Vector3 b) => new Vector3(a.x / b.x, a.y / b.y, a.z / b.z);
 		public float Length => (float)Math.Sqrt(x * x + y * y + z * z);
 		public Vector3 NormalisedCopy => Length > 1e-08f ? this * (1 / Length) : this;
 		public Vector3 CrossProduct(Vector3 v) => new Vector3(y * v.z - z * v.y, z * v.x - x * v.z, x * v.y - y * v.x);
@@ -63,6 +64,12 @@ namespace Mogre
 		public static readonly Quaternion IDENTITY = new Quaternion(1, 0, 0, 0);
 
 		public Quaternion(float w, float x, float y, float z) => (this.w, this.x, this.y, this.z) = (w, x, y, z);
+
+		public Quaternion Inverse()
+		{
+			float n = w * w + x * x + y * y + z * z;
+			return new Quaternion(w / n, -x / n, -y / n, -z / n);
+		}
 
 		public static Quaternion operator *(Quaternion p, Quaternion q) => new Quaternion(p.w * q.w - p.x * q.x - p.y * q.y - p.z * q.z,
 			p.w * q.x + p.x * q.w + p.y * q.z - p.z * q.y, p.w * q.y + p.y * q.w + p.z * q.x - p.x * q.z, p.w * q.z + p.z * q.w + p.x * q.y - p.y * q.x);
@@ -154,6 +161,11 @@ namespace Mogre
 		public Vector3 Position { get; set; }
 		public Quaternion Orientation { get; set; } = Quaternion.IDENTITY;
 		public Vector3 Scale { get; set; } = new Vector3(1, 1, 1);
+		public Vector3 InitialPosition { get; private set; }
+		public Quaternion InitialOrientation { get; private set; } = Quaternion.IDENTITY;
+		public Vector3 InitialScale { get; private set; } = new Vector3(1, 1, 1);
+
+		public void SetInitialState() => (InitialPosition, InitialOrientation, InitialScale) = (Position, Orientation, Scale);
 
 		public void AddChild(Node child) => child.Parent = child.Parent == null ? this : throw OgreException.Error("Node '" + child.Name + "' already has a parent");
 
@@ -532,8 +544,8 @@ namespace Mogre
 		public Bone GetBone(string name) => bones.Find(b => b.Name == name) ?? throw OgreException.Error("Bone named '" + name + "' not found");
 		public IEnumerable<Bone> GetBoneIterator() => bones;
 
-		// Ogre keeps the binding pose for skinning and for resetting bones; neither happens here.
-		public void SetBindingPose() { }
+		// The bones' initial state is what animation keyframes are relative to.
+		public void SetBindingPose() => bones.ForEach(b => b.SetInitialState());
 
 		public Bone CreateBone(string name)
 		{
