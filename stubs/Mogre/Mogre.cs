@@ -681,12 +681,11 @@ namespace Mogre
 
 	public class Viewport
 	{
-		public Camera Camera { get; internal set; }
 	}
 
 	public class RenderWindow
 	{
-		public Viewport AddViewport(Camera cam) => new Viewport { Camera = cam };
+		public Viewport AddViewport(Camera cam) => new Viewport();
 	}
 
 	public class Root : IDisposable
