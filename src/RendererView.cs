@@ -364,12 +364,6 @@ namespace SB3Utility
                     Application.DoEvents();
 
                     xxParser xx = (xxParser)subfile.Tag;
-                    List<String> nameList = new List<String>(xx.meshes.Count);
-                    for (int i = 0; i < xx.meshes.Count; i++)
-                    {
-                        FrameInfo frame = (FrameInfo)xx.meshes[i].parent;
-                        nameList.Add(frame.name);
-                    }
                     Ogre.MeshConverter converterXX = new Ogre.MeshConverter(xx, renderer.sceneManager, getNamespace());
                     // The converter's root node has to be attached under the scene root, and its
                     // transforms updated, before entities can report world bounds for CenterView.

@@ -356,7 +356,6 @@ namespace SB3Utility
 					Report.ReportLog("No textures are selected for removing");
 					return;
 				}
-				xxParser xx = (xxParser)loadedSubfileXX.Tag;
 				List<TextureInfo> removeTextures = new List<TextureInfo>(listViewTexture.SelectedItems.Count);
 				// Deselecting index 0 removes it from SelectedItems, so the next pass reads the
 				// next selected item. Without that line this loop never ends.
