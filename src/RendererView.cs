@@ -1031,8 +1031,7 @@ namespace SB3Utility
             {
                 string animName = animRef.converter.GetAnimationName(converterXX.ogreNamespace);
                 meshRef.entity.AllAnimationStates.RemoveAnimationState(animName);
-                SkeletonInstance skeleton = meshRef.entity.Skeleton;
-                skeleton.RemoveAnimation(animName);
+                meshRef.entity.Skeleton.RemoveAnimation(animName);
             }
         }
 
