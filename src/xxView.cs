@@ -194,8 +194,8 @@ namespace SB3Utility
 		{
 			List<FrameInfo> meshes = texMeshes[tex];
 			List<MaterialInfo> materials = texMaterials[tex];
-			Count meshes2 = meshCount[tex];
-			Count materials2 = materialCount[tex];
+			Count meshesCount = meshCount[tex];
+			Count materialsCount = materialCount[tex];
 			texMeshes.Remove(tex);
 			texMaterials.Remove(tex);
 			meshCount.Remove(tex);
@@ -203,8 +203,8 @@ namespace SB3Utility
 			tex.name = newName;
 			texMeshes.Add(tex, meshes);
 			texMaterials.Add(tex, materials);
-			meshCount.Add(tex, meshes2);
-			materialCount.Add(tex, materials2);
+			meshCount.Add(tex, meshesCount);
+			materialCount.Add(tex, materialsCount);
 		}
 
 		private void adjustTextureListViews()
