@@ -1247,9 +1247,9 @@ namespace SB3Utility
                         }
                     meshRef.meshBones.End();
                     meshRef.meshBones.BoundingBox = new AxisAlignedBox(meshRef.meshPtr.Bounds);
-                    // Render queue group 100 draws the bone lines after the default mesh queue, so
+                    // The overlay queue draws the bone lines after the default mesh queue, so
                     // the mesh is less likely to hide them.
-                    meshRef.meshBones.RenderQueueGroup = 100;
+                    meshRef.meshBones.RenderQueueGroup = (byte)RenderQueueGroupID.RENDER_QUEUE_OVERLAY;
                 }
                 converterXX.rootNode.AttachObject(meshRef.meshBones);
             }

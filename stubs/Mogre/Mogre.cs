@@ -10,6 +10,8 @@ namespace Mogre
 
 	public enum VertexAnimationType { VAT_NONE, VAT_MORPH, VAT_POSE }
 
+	public enum RenderQueueGroupID { RENDER_QUEUE_OVERLAY = 100 }
+
 	// Mogre surfaces a native Ogre error as an SEHException and keeps it in LastException.
 	public class OgreException : SEHException
 	{
