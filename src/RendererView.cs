@@ -482,8 +482,8 @@ namespace SB3Utility
             try
             {
                 ListView clipView = mainForm.xaViewDic[subfile].listViewAnimationClip;
-                // Clears the clip selection first, most likely so that selection-changed handlers
-                // run while the animation is still registered.
+                // Clears the clip selection first, so that the selection-changed handler stops the
+                // clip while the animation is still registered.
                 while (clipView.SelectedItems.Count > 0)
                     clipView.SelectedItems[0].Selected = false;
 
