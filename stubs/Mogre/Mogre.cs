@@ -241,7 +241,7 @@ namespace Mogre
 	{
 		private MeshPtr mesh;
 		private bool initialised;
-		public SkeletonInstance Skeleton { get; private set; }
+		public Skeleton Skeleton { get; private set; }
 		public AnimationStateSet AllAnimationStates { get; private set; }
 		public bool HasSkeleton => Skeleton != null;
 		public AnimationState GetAnimationState(string name) => AllAnimationStates.GetAnimationState(name);
@@ -261,7 +261,7 @@ namespace Mogre
 				return;
 			initialised = true;
 			if (mesh.skeleton != null)
-				Skeleton = new SkeletonInstance { Name = mesh.skeleton.Name, bones = mesh.skeleton.bones, anims = mesh.skeleton.anims };
+				Skeleton = new Skeleton { Name = mesh.skeleton.Name, bones = mesh.skeleton.bones, anims = mesh.skeleton.anims };
 			// As in Ogre, an entity with neither a skeleton nor mesh animations has no state set.
 			if (Skeleton != null || mesh.anims.Count > 0)
 			{
@@ -563,10 +563,6 @@ namespace Mogre
 	}
 
 	// Shares the master's bones and animations, so removing an animation here removes it there.
-	public class SkeletonInstance : Skeleton
-	{
-	}
-
 	public class Animation
 	{
 		private Dictionary<ushort, NodeAnimationTrack> nodeTracks = new Dictionary<ushort, NodeAnimationTrack>();
